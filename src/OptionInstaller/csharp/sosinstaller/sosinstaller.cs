@@ -387,7 +387,7 @@ namespace PrisaRix
                     }
                 }
 
-                _registerSOSVersion(Path.Combine(_mp_dellsupport, @"apps\bin", "MainUI.exe"));
+                _registerSOSVersion(Path.Combine(_mp_dellsupport, "apps", "bin", "MainUI.exe"));
 
                 res = try_dump_dellsupport();
             }
