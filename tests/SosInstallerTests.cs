@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using PrisaRix;
@@ -33,12 +32,6 @@ public class SosInstallerTests : StandInDisk
         return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DELL\SARemediation\SOSEnabler").GetValue("NeedEnable");
     }
 
-    static List<string> Manifest(string label)
-    {
-        return XDocument.Load(MainOSContents.GetPartLocalManPath(label)).Root.Elements("File")
-            .Select(f => f.Attribute("Path").Value + "=" + f.Attribute("MD5").Value).ToList();
-    }
-
     [Fact]
     public void StartInstallsOnEachPartition()
     {
@@ -55,8 +48,8 @@ public class SosInstallerTests : StandInDisk
         Assert.Equal("boot", File.ReadAllText(OnVolume("ESP", boot.dest)));
         Assert.Equal("main", File.ReadAllText(mainOSFile));
         Directory.Delete(Path.GetDirectoryName(mainOSFile), true);
-        Assert.Equal(new[] { ui.dest + "=" + ui.md5 }, Manifest("DELLSUPPORT"));
-        Assert.Equal(new[] { boot.dest + "=" + boot.md5 }, Manifest("ESP"));
+        Assert.Equal(new[] { ui.dest + "=" + ui.md5 }, Manifest(MainOSContents.GetPartLocalManPath("DELLSUPPORT")));
+        Assert.Equal(new[] { boot.dest + "=" + boot.md5 }, Manifest(MainOSContents.GetPartLocalManPath("ESP")));
         Assert.Equal("True", NeedEnable());
         Assert.Equal(FileVersionInfo.GetVersionInfo(mainUI).ProductVersion,
             Registry.LocalMachine.OpenSubKey(DorviNor.RegistryContents.SOS_HKLM_Regsitry_Entry).GetValue(DorviNor.RegistryContents.SOSVersion));
@@ -149,8 +142,8 @@ public class SosInstallerTests : StandInDisk
         Assert.Equal(sosinstaller.InternalInstallResult.SUCCESS, sosinstaller.force_scan_dellsupport());
         Assert.Equal(sosinstaller.InternalInstallResult.SUCCESS, sosinstaller.force_scan_esp());
 
-        Assert.Equal(new[] { Path.Combine("apps", "a.txt") + "=" + Utils.GetFileMD5(OnVolume("DELLSUPPORT", Path.Combine("apps", "a.txt"))) }, Manifest("DELLSUPPORT"));
-        Assert.Equal(new[] { "e.txt=" + Utils.GetFileMD5(OnVolume("ESP", "e.txt")) }, Manifest("ESP"));
+        Assert.Equal(new[] { Path.Combine("apps", "a.txt") + "=" + Utils.GetFileMD5(OnVolume("DELLSUPPORT", Path.Combine("apps", "a.txt"))) }, Manifest(MainOSContents.GetPartLocalManPath("DELLSUPPORT")));
+        Assert.Equal(new[] { "e.txt=" + Utils.GetFileMD5(OnVolume("ESP", "e.txt")) }, Manifest(MainOSContents.GetPartLocalManPath("ESP")));
     }
 
     [Fact]

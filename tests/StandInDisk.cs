@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using PrisaRix;
 using utilities;
 using Xunit;
@@ -29,6 +31,12 @@ public abstract class StandInDisk : IDisposable
             File.WriteAllText(path, content);
         }
         return path;
+    }
+
+    // each file of a manifest as path=MD5
+    protected static string[] Manifest(string path)
+    {
+        return XDocument.Load(path).Root.Elements("File").Select(f => f.Attribute("Path").Value + "=" + f.Attribute("MD5").Value).ToArray();
     }
 
     public void Dispose()

@@ -34,16 +34,16 @@ namespace PrisaRix
 
         public static readonly string LocalWimPath = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, "tempwim");
         public static readonly string WreMP = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, "plugin\\winre");
-        public static readonly string WreWimRelPath = "recovery\\windowsre\\winre.wim";
+        public static readonly string WreWimRelPath = Path.Combine("recovery", "windowsre", "winre.wim");
         public static readonly string WreWimReadyFullPath = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, @"tempwim\winre_ready.wim");
         public static readonly string WreWimTempFullPath = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, @"tempwim\winre_temp.wim");
         public static readonly string WreWimMP = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, string.Format("plugin\\WreWim-{0}", DateTime.Now.ToString("yyyyMMdd")));
 
-        public static readonly string RecToolsRelPath = "sources\\recovery\\Tools";
+        public static readonly string RecToolsRelPath = Path.Combine("sources", "recovery", "Tools");
         public static Dictionary<string, List<string>> SoswimFiles = new Dictionary<string, List<string>>();
         public static Dictionary<string, List<string>> WrewimFiles = new Dictionary<string, List<string>>();
         public static readonly string SosMP = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, "plugin\\dellsupport");
-        public static readonly string SosWimRelPath = "sources\\sos.wim";
+        public static readonly string SosWimRelPath = Path.Combine("sources", "sos.wim");
         public static readonly string SosWimReadyFullPath = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, @"tempwim\sos_ready.wim");
         public static readonly string SosWimTempFullPath = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, @"tempwim\sos_temp.wim");
         public static readonly string SosWimMP = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, string.Format("plugin\\SosWim-{0}", DateTime.Now.ToString("yyyyMMdd")));
