@@ -1,6 +1,7 @@
 // Stand-in for the Microsoft.Dism package and Windows' DISM service, with only what the project calls.
 // A mount applies the image into the mount folder with wimlib-imagex (Debian's wimtools); an unmount empties
-// the folder and leaves it, as DISM does. Images are mounted read-only: changes are never committed.
+// the folder and leaves it, as DISM does. Images are mounted read-only: changes are never committed, and no
+// progress is reported.
 namespace Microsoft.Dism
 {
     using System;
@@ -16,8 +17,8 @@ namespace Microsoft.Dism
 
     public class DismProgress
     {
-        public int Current { get; internal set; }
-        public int Total { get; internal set; }
+        public int Current { get; }
+        public int Total { get; }
     }
 
     public delegate void DismProgressCallback(DismProgress progress);
@@ -48,8 +49,6 @@ namespace Microsoft.Dism
                 if (p.ExitCode != 0)
                     throw new Exception(string.Format("wimlib-imagex apply failed ({0}): {1}", p.ExitCode, error));
             }
-            if (progressCallback != null)
-                progressCallback(new DismProgress { Current = 100, Total = 100 });
         }
 
         public static void UnmountImage(string mountPath, bool commitChanges, DismProgressCallback progressCallback, object userData)
