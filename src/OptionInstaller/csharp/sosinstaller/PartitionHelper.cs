@@ -44,14 +44,18 @@ namespace PrisaRix
         {
             public static readonly string default_mp_dellsupport = Path.Combine(Path.GetTempPath(), "mp_dellsupport");
 
-            public DellSupportFinder() : base("DELLSUPPORT", default_mp_dellsupport) { }
+            public DellSupportFinder() : base("DELLSUPPORT", default_mp_dellsupport)
+            {
+            }
         }
 
         public class ESPFinder : PartitionFinder
         {
             public static readonly string default_mp_esp = Path.Combine(Path.GetTempPath(), "mp_esp");
 
-            public ESPFinder() : base("ESP", default_mp_esp) { }
+            public ESPFinder() : base("ESP", default_mp_esp)
+            {
+            }
         }
 
         static string run_diskpart(string script)

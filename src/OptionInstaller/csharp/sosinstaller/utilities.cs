@@ -11,11 +11,30 @@ namespace utilities
 
         static readonly string _log_path = Path.Combine(Path.GetTempPath(), "SOSInstaller.log");
 
-        public void Debug(string msg) { write("DEBUG", msg); }
-        public void Info(string msg) { write("INFO", msg); }
-        public void Warn(string msg) { write("WARN", msg); }
-        public void Error(string msg) { write("ERROR", msg); }
-        public void Fatal(string msg) { write("FATAL", msg); }
+        public void Debug(string msg)
+        {
+            write("DEBUG", msg);
+        }
+
+        public void Info(string msg)
+        {
+            write("INFO", msg);
+        }
+
+        public void Warn(string msg)
+        {
+            write("WARN", msg);
+        }
+
+        public void Error(string msg)
+        {
+            write("ERROR", msg);
+        }
+
+        public void Fatal(string msg)
+        {
+            write("FATAL", msg);
+        }
 
         // logs msg when the condition that must hold does not
         public void FatalIf(bool condition, string msg)
