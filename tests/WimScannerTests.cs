@@ -64,6 +64,23 @@ public class WimScannerTests : StandInDisk
         Assert.False(Directory.Exists(WimScanner.SosMP));
         Assert.False(Directory.Exists(WimScanner.SosWimMP));
         Assert.True(File.Exists(OnVolume("DELLSUPPORT", Path.Combine("sources", "sos.wim"))));
+
+        // an image that fails to unmount (a file in it can't go) keeps its folder, and the partition is unmounted
+        string inUse = Path.Combine(WimScanner.SosWimMP, "in-use");
+        Directory.CreateDirectory(WimScanner.SosWimMP);
+        File.WriteAllText(inUse, "");
+        Process.Start("chattr", "+i \"" + inUse + "\"").WaitForExit();
+        try
+        {
+            WimScanner.ScanSosWim();
+            Assert.False(Directory.Exists(WimScanner.SosMP));
+            Assert.True(File.Exists(inUse));
+        }
+        finally
+        {
+            Process.Start("chattr", "-i \"" + inUse + "\"").WaitForExit();
+            Directory.Delete(WimScanner.SosWimMP, true);
+        }
     }
 
     [Fact]

@@ -213,8 +213,7 @@ namespace PrisaRix
             {
                 LogWrapper.Logger.Error(string.Format("Failed to unmount WIM"));
             }
-
-            if (Directory.Exists(wimMP))
+            else if (Directory.Exists(wimMP))
             {
                 Directory.Delete(wimMP);
             }
