@@ -97,12 +97,11 @@ public class WimScannerTests : StandInDisk
         Assert.False(Directory.Exists(WimScanner.WreWimMP));
     }
 
-    // writes wimscan.dat beside the assembly: a scan config signed with a new key, base64 encoded
-    static string WriteConfig(Func<string, string> tamper)
+    // writes wimscan.dat beside the assembly: a scan config signed with the key, base64 encoded
+    static string WriteConfig(RSA key, Func<string, string> tamper)
     {
         var doc = new XmlDocument { PreserveWhitespace = true };
         doc.LoadXml("<wimscan><file container=\"SOSWIM\"><FilePath>custom</FilePath><FileName>c.txt</FileName></file></wimscan>");
-        var key = new RSACryptoServiceProvider(2048);
         var signed = new SignedXml(doc) { SigningKey = key };
         var reference = new Reference("");
         reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
@@ -119,7 +118,10 @@ public class WimScannerTests : StandInDisk
     [Fact]
     public void TheScanConfigIsReadOnlyWhenItsSignatureChecks()
     {
-        string config = WriteConfig(xml => xml);
+        var trusted = new RSACryptoServiceProvider(2048);
+        string keyFile = Path.Combine(Path.GetDirectoryName(typeof(WimScanner).Assembly.Location), UpdateChecker.strTrustedKeyFile);
+        File.WriteAllText(keyFile, trusted.ToXmlString(false));
+        string config = WriteConfig(trusted, xml => xml);
         try
         {
             WimScanner.GetWimScanFile();
@@ -127,14 +129,20 @@ public class WimScannerTests : StandInDisk
             Assert.Equal(new[] { "c.txt" }, WimScanner.SoswimFiles["custom"]);
             Assert.Empty(WimScanner.WrewimFiles);
 
-            WriteConfig(xml => xml.Replace("c.txt", "d.txt"));
+            WriteConfig(trusted, xml => xml.Replace("c.txt", "d.txt"));
             WimScanner.GetWimScanFile();
             Assert.Equal(new[] { MainOSContents.SosWimScanPath, MainOSContents.SosWimScanSecondPath }, WimScanner.SoswimFiles.Keys);
             Assert.Equal(new[] { WimScanner.RecToolsRelPath }, WimScanner.WrewimFiles.Keys);
+
+            // signed with another key, which its KeyInfo carries
+            WriteConfig(new RSACryptoServiceProvider(2048), xml => xml);
+            WimScanner.GetWimScanFile();
+            Assert.Equal(new[] { MainOSContents.SosWimScanPath, MainOSContents.SosWimScanSecondPath }, WimScanner.SoswimFiles.Keys);
         }
         finally
         {
             File.Delete(config);
+            File.Delete(keyFile);
         }
     }
 

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using utilities;
@@ -7,8 +9,11 @@ namespace PrisaRix
 {
     public class UpdateChecker
     {
+        // the public key (RSAKeyValue XML) that the manifests are signed with, beside this assembly
+        public const string strTrustedKeyFile = "ManifestSigningKey.xml";
+
         /// <summary>
-        /// Checks the enveloped XML signature of the given file against the key in its own KeyInfo
+        /// Checks the enveloped XML signature of the given file against the trusted key
         /// </summary>
         public static bool verifyManifest(string path)
         {
@@ -27,7 +32,9 @@ namespace PrisaRix
 
                 SignedXml signed = new SignedXml(doc);
                 signed.LoadXml((XmlElement)signatures[0]);
-                return signed.CheckSignature();
+                RSA trustedKey = RSA.Create();
+                trustedKey.FromXmlString(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(UpdateChecker).Assembly.Location), strTrustedKeyFile)));
+                return signed.CheckSignature(trustedKey);
             }
             catch (Exception e)
             {
