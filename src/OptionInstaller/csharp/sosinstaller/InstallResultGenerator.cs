@@ -16,14 +16,14 @@ namespace PrisaRix
         string Warning_message;
         #endregion
 
-        public void add_returncode(InstallResultCode msg)
+        public void add_returncode(InstallResultCode code)
         {
-            this.ResultCode = msg;
+            this.ResultCode = code;
         }
 
-        public void add_need_restart(bool msg)
+        public void add_need_restart(bool need_restart)
         {
-            this.ShouldRestartSystem = msg;
+            this.ShouldRestartSystem = need_restart;
         }
 
         public void add_warning_message(string msg)
@@ -36,9 +36,9 @@ namespace PrisaRix
             this.Fail_reason = msg;
         }
 
-        public void add_log_full_path(string msg)
+        public void add_log_full_path(string path)
         {
-            this.LogFullPath = msg;
+            this.LogFullPath = path;
         }
 
         public void add_program_info(string name, string version, string publisher)
