@@ -1,6 +1,7 @@
 namespace PrisaRix
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using Microsoft.Win32;
@@ -243,9 +244,7 @@ namespace PrisaRix
             InternalInstallResult res = InternalInstallResult.SUCCESS;
             string _log_pre = _global_log_pref + "SET-SOSENABLER: ";
 
-            string reg_sos_node = string.Empty;
-
-            reg_sos_node = @"SOFTWARE\DELL\SARemediation\SOSEnabler";
+            string reg_sos_node = @"SOFTWARE\DELL\SARemediation\SOSEnabler";
             try
             {
                 using (var key = Registry.LocalMachine.OpenSubKey(reg_sos_node, true))
@@ -594,7 +593,7 @@ namespace PrisaRix
         #region uninstall
 
         // Clear other files which are not in current backend list
-        private static bool UninstallMirrorDir(string preDir, string target, System.Collections.Generic.List<BackendFileInfo> backendLists)
+        private static bool UninstallMirrorDir(string preDir, string target, List<BackendFileInfo> backendLists)
         {
             bool result = true;
             if (!Directory.Exists(target))
@@ -663,7 +662,7 @@ namespace PrisaRix
         }
 
         // backendFiles, null means no backend file
-        public static bool UninstallSimpleNode(string preDir, DeleteNodeInfo node, System.Collections.Generic.List<BackendFileInfo> backendFiles)
+        public static bool UninstallSimpleNode(string preDir, DeleteNodeInfo node, List<BackendFileInfo> backendFiles)
         {
             bool result = true;
             if (node == null)
@@ -712,7 +711,7 @@ namespace PrisaRix
             return result;
         }
 
-        public static InternalInstallResult uninstall(System.Collections.Generic.List<DeleteNodeInfo> delNodes, System.Collections.Generic.Dictionary<PartitionType, System.Collections.Generic.List<BackendFileInfo>> partitionFiles, out bool isDeleted)
+        public static InternalInstallResult uninstall(List<DeleteNodeInfo> delNodes, Dictionary<PartitionType, List<BackendFileInfo>> partitionFiles, out bool isDeleted)
         {
             InternalInstallResult res = InternalInstallResult.SUCCESS;
             isDeleted = false;
@@ -728,7 +727,7 @@ namespace PrisaRix
             }
             try
             {
-                System.Collections.Generic.List<BackendFileInfo> backendDellSupports = null;
+                List<BackendFileInfo> backendDellSupports = null;
                 if (partitionFiles != null && partitionFiles.ContainsKey(PartitionType.DELLSUPPORT))
                 {
                     backendDellSupports = partitionFiles[PartitionType.DELLSUPPORT];
