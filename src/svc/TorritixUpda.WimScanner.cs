@@ -77,8 +77,6 @@ namespace PrisaRix
             bool bRet = false;
             try
             {
-                String strTemp = "decrypt";
-                String strfile = "file";
                 SoswimFiles.Clear();
                 WrewimFiles.Clear();
                 string strfileInput = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), MainOSContents.strEncryptWimFile);
@@ -87,7 +85,7 @@ namespace PrisaRix
                     LogWrapper.Logger.Info("wim scan config file not exist! ");
                     return bRet;
                 }
-                string strfileOut = Path.Combine(Utils.GenerateRandomTempPath(strTemp), MainOSContents.strwimFileName);
+                string strfileOut = Path.Combine(Utils.GenerateRandomTempPath("decrypt"), MainOSContents.strwimFileName);
                 LogWrapper.Logger.Debug("config file path:" + strfileOut);
 
                 Base64Utils.EncodeOrDecodeBase64File(strfileInput, strfileOut, new FromBase64Transform());
@@ -105,7 +103,7 @@ namespace PrisaRix
 
                 XmlDocument doc = new XmlDocument();
                 doc.Load(strfileOut);
-                XmlNodeList nodes = doc.GetElementsByTagName(strfile);
+                XmlNodeList nodes = doc.GetElementsByTagName("file");
                 for (int i = 0; i < nodes.Count; i++)
                 {
                     string strContainer = nodes[i].Attributes[MainOSContents.strwimcontainer].Value;
@@ -177,7 +175,7 @@ namespace PrisaRix
                 // Try to unmount the dir if exists
                 if (!DismUtils.Instance.UnmountImage(wimMP, false, null, null))
                 {
-                    LogWrapper.Logger.Error(string.Format("Failed to unmount WIM"));
+                    LogWrapper.Logger.Error("Failed to unmount WIM");
                 }
             }
 
@@ -211,7 +209,7 @@ namespace PrisaRix
 
             if (Directory.Exists(wimMP) && (!DismUtils.Instance.UnmountImage(wimMP, false, null, null)))
             {
-                LogWrapper.Logger.Error(string.Format("Failed to unmount WIM"));
+                LogWrapper.Logger.Error("Failed to unmount WIM");
             }
             else if (Directory.Exists(wimMP))
             {
@@ -221,7 +219,7 @@ namespace PrisaRix
 
         public static void ScanWreWim() {
 
-            LogWrapper.Logger.Info(string.Format("ScanWinreWim()"));
+            LogWrapper.Logger.Info("ScanWinreWim()");
 
             // Mount partition
             CompID comp = CompID.WRE;
@@ -242,7 +240,7 @@ namespace PrisaRix
 
         public static void ScanSosWim() {
 
-            LogWrapper.Logger.Info(string.Format("ScanSosWim()"));
+            LogWrapper.Logger.Info("ScanSosWim()");
 
             // Mount partition
             CompID comp = CompID.SOS;
@@ -336,9 +334,8 @@ namespace PrisaRix
                 vcMountPoint = valid_check_mp_winre;
                 keyFiles = key_files_winre;
             }
-            bool isMountedValid = false;
             bool result = false;
-            isMountedValid = TryMountPartition(partitionID, vcMountPoint);
+            bool isMountedValid = TryMountPartition(partitionID, vcMountPoint);
             if (!isMountedValid)
             {
                 LogWrapper.Logger.Error(string.Format("IsValidPartition Mount partition {0} failed", partitionID));
