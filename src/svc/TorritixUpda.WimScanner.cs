@@ -491,14 +491,12 @@ namespace PrisaRix
                     strfileName = Path.GetFileName(entry.dest);
                     if (fixedFiles.Keys.Where(x => string.Equals(strdest, x, StringComparison.CurrentCultureIgnoreCase)).Count() > 0)
                     {
-                        string temp = fixedFiles.Keys.Where(x => string.Equals(strdest, x, StringComparison.CurrentCultureIgnoreCase)).First();
+                        string existingDir = fixedFiles.Keys.Where(x => string.Equals(strdest, x, StringComparison.CurrentCultureIgnoreCase)).First();
+                        if (0 >= fixedFiles[existingDir].Where(x => string.Equals(strfileName, x, StringComparison.CurrentCultureIgnoreCase)).Count())
                         {
-                            if (0 >= fixedFiles[temp].Where(x => string.Equals(strfileName, x, StringComparison.CurrentCultureIgnoreCase)).Count())
+                            if (1 != fixedFiles[existingDir].Count || !fixedFiles[existingDir].First().Equals("*"))
                             {
-                                if (1 != fixedFiles[temp].Count || !fixedFiles[temp].First().Equals("*"))
-                                {
-                                    fixedFiles[temp].Add(strfileName);
-                                }
+                                fixedFiles[existingDir].Add(strfileName);
                             }
                         }
                     }
@@ -508,8 +506,6 @@ namespace PrisaRix
                     }
                 }
             }
-
-            return;
         }
 
     }
